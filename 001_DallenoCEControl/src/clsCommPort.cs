@@ -2,6 +2,7 @@ using System;
 using System.Text;
 using System.Threading;
 using Dalleno.CE.Control;
+using Dalleno.CE.DeviceIO;
 
 namespace Dalleno.CE.Control
 {
@@ -50,7 +51,7 @@ namespace Dalleno.CE.Control
 				ByteSize = 8;
 				Parity = 0;
 				StopBits = 0;
-				FlowControl = (byte)CommFlow.XonXoff;
+				FlowControl = (byte)enuFlowControl.XOnXOff;
 
 				Encoding = new System.Text.UTF8Encoding();
 				
@@ -151,22 +152,22 @@ namespace Dalleno.CE.Control
 		{
 			int iFlow, sFlow;
 			CEAPI.DCB dcb = new CEAPI.DCB();
-			dcb.DCBlength = (uint)sizeof(CEAPI.DCB);
+			dcb.DCBlength = sizeof(CEAPI.DCB);
 			dcb.BaudRate = baudrate;
 			dcb.ByteSize = databits;
 			dcb.StopBits = stopbits;
 			dcb.Parity = parity;
 			dcb.fParity = (uint)(parity > 0 ? 1 : 0);
 			dcb.fBinary = dcb.fDtrControl = dcb.fTXContinueOnXoff = 1;
-			iFlow=flowControl == (byte)CommFlow.RtsCts   ? 1 : 0;
+			iFlow=flowControl == (byte)enuFlowControl.Hardware   ? 1 : 0;
 			dcb.fAbortOnError = dcb.fOutxCtsFlow = (uint) iFlow;
-			sFlow =flowControl == (byte)CommFlow.XonXoff ? 1 : 0;
+			sFlow =flowControl == (byte)enuFlowControl.XOnXOff ? 1 : 0;
 			dcb.fInX = dcb.fOutX = (uint) sFlow;
-			dcb.fRtsControl =  (uint)(flowControl == (byte)CommFlow.RtsCts ? 0x2 : 0x1);
+			dcb.fRtsControl =  (uint)(flowControl == (byte)enuFlowControl.Hardware ? 0x2 : 0x1);
 			dcb.XonLim = 2048;
 			dcb.XoffLim = 512;
-			dcb.XonChar = (char)17;
-			dcb.XoffChar = (char)19;
+			dcb.XonChar = (sbyte)17;
+			dcb.XoffChar = (sbyte)19;
 			return(CEAPI.SetCommState(hComm, ref dcb));
 		}
 
@@ -325,7 +326,7 @@ namespace Dalleno.CE.Control
 			
 				CEAPI.WaitCommEvent(this.hComm, ref dwEvtMask, ref ov );
 				
-				if( (dwEvtMask & CommCE.EV_RXCHAR) == CommCE.EV_RXCHAR && (hComm != -1) )
+				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR && (hComm != -1) )
 				{
 					//raise activity event
 					if(EActivity != null)
@@ -339,7 +340,7 @@ namespace Dalleno.CE.Control
 					}
 					CheckComPort();
 				}
-				else if( (dwEvtMask & CommCE.EV_TXEMPTY) == CommCE.EV_TXEMPTY )
+				else if( (dwEvtMask & CEAPI.EV_TXEMPTY) == CEAPI.EV_TXEMPTY )
 				{
 					TxBufEmpty = true;	
 				}

@@ -1,5 +1,6 @@
 using System;
 using System.Threading;
+using Dalleno.CE.DeviceIO;
 
 namespace Dalleno.CE.Control
 {
@@ -48,7 +49,7 @@ namespace Dalleno.CE.Control
 				StopBits = 0;
 				// This class defaults to RTS/CTS flow control, while clsCommPort defaults to
 				// XON/XOFF.
-				FlowControl = (byte)CommFlow.RtsCts;
+				FlowControl = (byte)enuFlowControl.Hardware;
 			}
 			catch(Exception ex)
 			{
@@ -142,7 +143,7 @@ namespace Dalleno.CE.Control
 		{
 			int iFlow, sFlow;
 			CEAPI.DCB dcb1 = new CEAPI.DCB();
-			dcb1.DCBlength = (uint)sizeof(CEAPI.DCB);
+			dcb1.DCBlength = sizeof(CEAPI.DCB);
 			dcb1.BaudRate = baudrate;
 			dcb1.ByteSize = databits;
 			dcb1.StopBits = stopbits;
@@ -150,22 +151,22 @@ namespace Dalleno.CE.Control
 			// Parity checking is turned on for any non-zero parity value.
 			dcb1.fParity = (uint)(parity > 0 ? 1 : 0);
 			dcb1.fBinary = dcb1.fDtrControl = dcb1.fTXContinueOnXoff = 1;
-			iFlow=flowControl == (byte)CommFlow.RtsCts   ? 1 : 0;
+			iFlow=flowControl == (byte)enuFlowControl.Hardware   ? 1 : 0;
 			dcb1.fAbortOnError = dcb1.fOutxCtsFlow = (uint) iFlow;
-			sFlow =flowControl == (byte)CommFlow.XonXoff ? 1 : 0;
+			sFlow =flowControl == (byte)enuFlowControl.XOnXOff ? 1 : 0;
 			dcb1.fInX = dcb1.fOutX = (uint) sFlow;
 			// 0x2 selects RTS handshake for RTS/CTS. Otherwise RTS is simply held on (0x1).
-			dcb1.fRtsControl =  (uint)(flowControl == (byte)CommFlow.RtsCts ? 0x2 : 0x1);
+			dcb1.fRtsControl =  (uint)(flowControl == (byte)enuFlowControl.Hardware ? 0x2 : 0x1);
 			// With XON/XOFF, XON is sent when the input buffer falls to 2048 bytes, and XOFF when
 			// free space drops to 512. 17 and 19 are the standard DC1 and DC3 characters.
 			dcb1.XonLim = 2048;
 			dcb1.XoffLim = 512;
-			dcb1.XonChar = (char)17;
-			dcb1.XoffChar = (char)19;
+			dcb1.XonChar = (sbyte)17;
+			dcb1.XoffChar = (sbyte)19;
 			
 			//Configure the second port the same way.
 			CEAPI.DCB dcb2 = new CEAPI.DCB();
-			dcb2.DCBlength = (uint)sizeof(CEAPI.DCB);
+			dcb2.DCBlength = sizeof(CEAPI.DCB);
 			dcb2.BaudRate = baudrate;
 			dcb2.ByteSize = databits;
 			dcb2.StopBits = stopbits;
@@ -174,11 +175,11 @@ namespace Dalleno.CE.Control
 			dcb2.fBinary = dcb2.fDtrControl = dcb2.fTXContinueOnXoff = 1;
 			dcb2.fAbortOnError = dcb2.fOutxCtsFlow = (uint) iFlow;
 			dcb2.fInX = dcb2.fOutX = (uint) sFlow;
-			dcb2.fRtsControl =  (uint)(flowControl == (byte)CommFlow.RtsCts ? 0x2 : 0x1);
+			dcb2.fRtsControl =  (uint)(flowControl == (byte)enuFlowControl.Hardware ? 0x2 : 0x1);
 			dcb2.XonLim = 2048;
 			dcb2.XoffLim = 512;
-			dcb2.XonChar = (char)17;
-			dcb2.XoffChar = (char)19;
+			dcb2.XonChar = (sbyte)17;
+			dcb2.XoffChar = (sbyte)19;
 
 			bool blnResult;
 
@@ -240,7 +241,7 @@ namespace Dalleno.CE.Control
 			
 				CEAPI.WaitCommEvent(this.hComm1, ref dwEvtMask, ref ov );
 
-				if( (dwEvtMask & CommCE.EV_RXCHAR) == CommCE.EV_RXCHAR )
+				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR )
 				{
 					if(hComm1 != -1)
 					{
@@ -263,7 +264,7 @@ namespace Dalleno.CE.Control
             
 				CEAPI.WaitCommEvent(this.hComm2, ref dwEvtMask, ref ov );
 
-				if( (dwEvtMask & CommCE.EV_RXCHAR) == CommCE.EV_RXCHAR )
+				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR )
 				{
 					if(hComm2 != -1)
 					{

@@ -73,7 +73,7 @@ namespace Dalleno.CE.DeviceIO
             mobjCommPort = new clsCommPort((byte)pintCOM);
             mobjCommPort.EDataAvailable += new clsCommPort.CommPortHandler( OnCommPortDataAvailable);
             mobjCommPort.BaudRate = 115200;
-            mobjCommPort.FlowControl = enuFlowControl.Hardware;
+            mobjCommPort.FlowControl = (byte)enuFlowControl.Hardware;
             mobjCommPort.ClearBuffer();
             mobjCommPort.TraceOn = false;
             
