@@ -44,4 +44,16 @@ namespace Dalleno.CE.Tests
 			Assert.False(Utility.CheckCRC16(arrData, 0, arrData.Length - 1, arrCRC[0], arrCRC[1]));
 		}
 	}
+
+	public class DirectIOTests
+	{
+		[Fact]
+		public void ByteWrittenAtAddressReadsBack()
+		{
+			Assert.True(new clsDirectIO(0x378).WriteByte(0xA5));
+			Assert.True(new clsDirectIO(0x379).WriteByte(0x5A));
+			Assert.Equal(0xA5, new clsDirectIO(0x378).ReadByte());
+			Assert.Equal(0x5A, new clsDirectIO(0x379).ReadByte());
+		}
+	}
 }
