@@ -7,21 +7,21 @@ namespace Dalleno.CE.Control
 	public class Utility
 	{
 		/// <summary>
-		/// Both paths come from the assembly CodeBase. Log methods use LogPath and fall back to
-		/// MainPath only when LogPath is an empty string.
+		/// Both paths are the assembly's folder, taken from its Location. Log methods use LogPath and
+		/// fall back to MainPath only when LogPath is an empty string.
 		/// </summary>
-		public static string MainPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
-		public static string LogPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().GetName().CodeBase);
+		public static string MainPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
+		public static string LogPath = System.IO.Path.GetDirectoryName(System.Reflection.Assembly.GetExecutingAssembly().Location);
 
 		/// <summary>
-		/// Replaces [APPPATH] with the directory of the executable.
+		/// Replaces [APPPATH] with MainPath, the directory of this assembly.
 		/// </summary>
 		public static string GetCompleteFileName(string pstrFileName)
 		{
 			try
 			{
 				// Only the exact, case-sensitive token "[APPPATH]" is replaced. A name like
-				// "[APPPATH]\cfg.xml" becomes the executable's folder plus "\cfg.xml".
+				// "[APPPATH]\cfg.xml" becomes the assembly's folder plus "\cfg.xml".
 				return pstrFileName.Replace("[APPPATH]", MainPath);
 			}
 			catch (Exception ex)

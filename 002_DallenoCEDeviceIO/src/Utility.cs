@@ -14,11 +14,11 @@ namespace Dalleno.CE.DeviceIO
       private static ushort[] crc_table;
 
       //folders the logs are written to
-      public static string MainPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+      public static string MainPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
       /// <summary>
-      /// Both paths are the folder of the executing assembly, taken from its CodeBase.
+      /// Both paths are the folder of the executing assembly, taken from its Location.
       /// </summary>
-      public static string LogPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().GetName().CodeBase);
+      public static string LogPath = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
 
       public Utility()
       {
