@@ -12,12 +12,15 @@ namespace Dalleno.CE.Tests
 {
 	public class PortTests
 	{
-		static string Stty(string pstrPath)
+		/// <summary>
+		/// what a program prints
+		/// </summary>
+		static string Output(string pstrProgram, string pstrArguments)
 		{
-			Process lobjStty = Process.Start(new ProcessStartInfo("stty", "-F " + pstrPath + " speed") { UseShellExecute = false, RedirectStandardOutput = true });
-			string lstrSpeed = lobjStty.StandardOutput.ReadToEnd().Trim();
-			lobjStty.WaitForExit();
-			return lstrSpeed;
+			Process lobjProcess = Process.Start(new ProcessStartInfo(pstrProgram, pstrArguments) { UseShellExecute = false, RedirectStandardOutput = true });
+			string lstrOutput = lobjProcess.StandardOutput.ReadToEnd().Trim();
+			lobjProcess.WaitForExit();
+			return lstrOutput;
 		}
 
 		[Fact]
@@ -46,7 +49,7 @@ namespace Dalleno.CE.Tests
 					Assert.True(NullModem.WaitFor(() => lobjPort.TxBufEmpty));
 
 					Assert.True(lobjPort.UpdateBaud(9600));
-					Assert.Equal("9600", Stty(lobjLine.ComPath));
+					Assert.Equal("9600", Output("stty", "-F " + lobjLine.ComPath + " speed"));
 				}
 				finally
 				{
@@ -87,21 +90,12 @@ namespace Dalleno.CE.Tests
 		{
 			using (NullModem lobjLine1 = new NullModem(12))
 			{
-				string lstrTty = new FileInfo(lobjLine1.ComPath).Directory.FullName;
 				clsCommPortPassthrough lobjPassthrough = new clsCommPortPassthrough(12, 19);
 				Assert.Throws<ApplicationException>(() => lobjPassthrough.Open());
 				Assert.False(lobjPassthrough.Opened);
-				string lstrPts = Path.GetFullPath(Path.Combine(lstrTty, ReadLink(lobjLine1.ComPath)));
-				Assert.DoesNotContain(lstrPts, Directory.GetFiles("/proc/self/fd").Select(ReadLink));
+				string lstrTty = Output("readlink", "-f " + lobjLine1.ComPath);
+				Assert.DoesNotContain(lstrTty, Directory.GetFiles("/proc/" + Process.GetCurrentProcess().Id + "/fd").Select(pstrFd => Output("readlink", pstrFd)));
 			}
-		}
-
-		static string ReadLink(string pstrPath)
-		{
-			Process lobjReadlink = Process.Start(new ProcessStartInfo("readlink", pstrPath) { UseShellExecute = false, RedirectStandardOutput = true });
-			string lstrTarget = lobjReadlink.StandardOutput.ReadToEnd().Trim();
-			lobjReadlink.WaitForExit();
-			return lstrTarget;
 		}
 
 		[Fact]
@@ -151,6 +145,10 @@ namespace Dalleno.CE.Tests
 					Assert.Equal(new byte[] { 1, 200, 3 }, lobjLine.Receive(3));
 					lobjPort.Write(new byte[] { 5, 6 });
 					Assert.Equal(new byte[] { 5, 6 }, lobjLine.Receive(2));
+					lobjLine.Send("q");
+					Assert.True(NullModem.WaitFor(() => lobjPort.BufferSize == 1));
+					lobjPort.ClearBuffer();
+					Assert.Equal(0, lobjPort.BufferSize);
 					Assert.True(lobjPort.UpdateBaud(19200));
 				}
 				finally
