@@ -55,6 +55,7 @@ static long long now_ms(void)
 	return t.tv_sec * 1000LL + t.tv_nsec / 1000000;
 }
 
+/* keeps the error for GetLastError; returns FALSE, so fail(error) - 1 is INVALID_HANDLE_VALUE */
 static int fail(int error)
 {
 	last_error = error;
