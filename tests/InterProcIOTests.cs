@@ -1,6 +1,6 @@
+using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Text;
 using System.Threading.Tasks;
 using Dalleno.CE.DeviceIO;
 using Xunit;
@@ -17,6 +17,25 @@ namespace Dalleno.CE.Tests
 			clsInterProcIO lobjLink = new clsInterProcIO();
 			Assert.True(lobjLink.Setup(pintCom));
 			return lobjLink;
+		}
+
+		/// <summary>
+		/// runs a test on a link set up on COMn, whose far end the test holds, and disposes the link
+		/// </summary>
+		static void OnLink(int pintCom, Action<NullModem, clsInterProcIO> pfnTest)
+		{
+			using (NullModem lobjLine = new NullModem(pintCom))
+			{
+				clsInterProcIO lobjLink = Link(pintCom);
+				try
+				{
+					pfnTest(lobjLine, lobjLink);
+				}
+				finally
+				{
+					lobjLink.Dispose();
+				}
+			}
 		}
 
 		/// <summary>
@@ -37,54 +56,38 @@ namespace Dalleno.CE.Tests
 		}
 
 		[Fact]
-		public async Task CommandAnsweredWithRsp128()
+		public void CommandAnsweredWithRsp128()
 		{
-			using (NullModem lobjLine = new NullModem(21))
+			OnLink(21, (lobjLine, lobjLink) =>
 			{
-				clsInterProcIO lobjLink = Link(21);
 				List<string> lcolResponses = new List<string>();
 				lobjLink.EResponseAvailable += (pintEC, pstrData) => lcolResponses.Add(pintEC + ":" + pstrData);
 				byte lbytErrorCode;
-				try
-				{
-					Task<string> lobjFar = Answer(lobjLine, 9, "RSP\u0080<12>");
-					Assert.True(lobjLink.SendCommand("RS", "12", out lbytErrorCode, 1, 0, true));
-					Assert.Equal(128, lbytErrorCode);
-					Assert.Equal("CMDRS<12>", await lobjFar);
-					Assert.Equal(new[] { "128:12" }, lcolResponses);
-				}
-				finally
-				{
-					lobjLink.Dispose();
-				}
-			}
+				Task<string> lobjFar = Answer(lobjLine, 9, "RSP\u0080<12>");
+				Assert.True(lobjLink.SendCommand("RS", "12", out lbytErrorCode, 1, 0, true));
+				Assert.Equal(128, lbytErrorCode);
+				Assert.Equal("CMDRS<12>", lobjFar.Result);
+				Assert.Equal(new[] { "128:12" }, lcolResponses);
+			});
 		}
 
 		[Fact]
 		public void ErrorCodesForAbortOtherCodesAndNoAnswer()
 		{
-			using (NullModem lobjLine = new NullModem(22))
+			OnLink(22, (lobjLine, lobjLink) =>
 			{
-				clsInterProcIO lobjLink = Link(22);
 				byte lbytErrorCode;
-				try
-				{
-					Answer(lobjLine, 7, "RSP&<>");
-					Assert.False(lobjLink.SendCommand("AB", "", out lbytErrorCode, 1, 0, true));
-					Assert.Equal(38, lbytErrorCode);
-					Answer(lobjLine, 7, "RSPA<>");
-					Assert.False(lobjLink.SendCommand("AB", "", out lbytErrorCode, 1, 0, true));
-					Assert.Equal(255, lbytErrorCode);
-					Assert.False(lobjLink.SendCommand("AB", "", out lbytErrorCode, 1, 0, true));
-					Assert.Equal(4, lbytErrorCode);
-					Assert.False(lobjLink.SendCommand("AB", "\u0100", out lbytErrorCode, 1, 0, true));
-					Assert.Equal(255, lbytErrorCode);
-				}
-				finally
-				{
-					lobjLink.Dispose();
-				}
-			}
+				Answer(lobjLine, 7, "RSP&<>");
+				Assert.False(lobjLink.SendCommand("AB", "", out lbytErrorCode, 1, 0, true));
+				Assert.Equal(38, lbytErrorCode);
+				Answer(lobjLine, 7, "RSPA<>");
+				Assert.False(lobjLink.SendCommand("AB", "", out lbytErrorCode, 1, 0, true));
+				Assert.Equal(255, lbytErrorCode);
+				Assert.False(lobjLink.SendCommand("AB", "", out lbytErrorCode, 1, 0, true));
+				Assert.Equal(4, lbytErrorCode);
+				Assert.False(lobjLink.SendCommand("AB", "\u0100", out lbytErrorCode, 1, 0, true));
+				Assert.Equal(255, lbytErrorCode);
+			});
 		}
 
 		[Fact]
@@ -103,101 +106,75 @@ namespace Dalleno.CE.Tests
 		[Fact]
 		public void TrailingDataFollowsRsp()
 		{
-			using (NullModem lobjLine = new NullModem(23))
+			OnLink(23, (lobjLine, lobjLink) =>
 			{
-				clsInterProcIO lobjLink = Link(23);
 				List<byte> lcolData = new List<byte>();
 				lobjLink.EBinDataAvailable += pbytData => lcolData.Add(pbytData);
 				byte lbytErrorCode;
-				try
-				{
-					Answer(lobjLine, 7, "RSP\u0080<", "\u0001\u00ff", "\u0003");
-					Assert.True(lobjLink.SendCommand("CT", "", out lbytErrorCode, 1, 3, true));
-					Assert.Equal(128, lbytErrorCode);
-					Assert.Equal(new byte[] { 1, 255, 3 }, lcolData);
+				Answer(lobjLine, 7, "RSP\u0080<", "\u0001\u00ff", "\u0003");
+				Assert.True(lobjLink.SendCommand("CT", "", out lbytErrorCode, 1, 3, true));
+				Assert.Equal(128, lbytErrorCode);
+				Assert.Equal(new byte[] { 1, 255, 3 }, lcolData);
 
-					Answer(lobjLine, 7, "RSP\u0080<");
-					Assert.False(lobjLink.SendBinaryCommand("CT", new byte[0], out lbytErrorCode, 1, 3, true));
-					Assert.Equal(5, lbytErrorCode);
-				}
-				finally
-				{
-					lobjLink.Dispose();
-				}
-			}
+				Answer(lobjLine, 7, "RSP\u0080<");
+				Assert.False(lobjLink.SendBinaryCommand("CT", new byte[0], out lbytErrorCode, 1, 3, true));
+				Assert.Equal(5, lbytErrorCode);
+			});
 		}
 
 		[Fact]
-		public async Task BinaryCommandNoWaitSendAndResponse()
+		public void BinaryCommandNoWaitSendAndResponse()
 		{
-			using (NullModem lobjLine = new NullModem(24))
+			OnLink(24, (lobjLine, lobjLink) =>
 			{
-				clsInterProcIO lobjLink = Link(24);
 				byte lbytErrorCode;
-				try
-				{
-					Task<string> lobjFar = Answer(lobjLine, 10, "RSP\u0080<>");
-					Assert.True(lobjLink.SendBinaryCommand("BN", new byte[] { 0x80, 0xff, 1 }, out lbytErrorCode, 1, 0, true));
-					Assert.Equal(128, lbytErrorCode);
-					Assert.Equal("CMDBN<\u0080\u00ff\u0001>", await lobjFar);
+				Task<string> lobjFar = Answer(lobjLine, 10, "RSP\u0080<>");
+				Assert.True(lobjLink.SendBinaryCommand("BN", new byte[] { 0x80, 0xff, 1 }, out lbytErrorCode, 1, 0, true));
+				Assert.Equal(128, lbytErrorCode);
+				Assert.Equal("CMDBN<\u0080\u00ff\u0001>", lobjFar.Result);
 
-					Assert.True(lobjLink.SendCommand("GO", "1", out lbytErrorCode, 1, 0, false));
-					Assert.Equal(128, lbytErrorCode);
-					Assert.Equal("CMDGO<1>", lobjLine.ReceiveText(8));
+				Assert.True(lobjLink.SendCommand("GO", "1", out lbytErrorCode, 1, 0, false));
+				Assert.Equal(128, lbytErrorCode);
+				Assert.Equal("CMDGO<1>", lobjLine.ReceiveText(8));
 
-					Assert.True(lobjLink.SendResponse(128, "ok"));
-					Assert.Equal("RSP\u0080<ok>", lobjLine.ReceiveText(8));
-				}
-				finally
-				{
-					lobjLink.Dispose();
-				}
-			}
+				Assert.True(lobjLink.SendResponse(128, "ok"));
+				Assert.Equal("RSP\u0080<ok>", lobjLine.ReceiveText(8));
+			});
 		}
 
 		[Fact]
 		public void UnsolicitedStatusIsPublished()
 		{
-			using (NullModem lobjLine = new NullModem(25))
+			OnLink(25, (lobjLine, lobjLink) =>
 			{
-				clsInterProcIO lobjLink = Link(25);
 				string lstrStatus = null;
 				lobjLink.EStatusAvailable += pstrData => lstrStatus = pstrData;
-				try
-				{
-					lobjLine.Send("STA<run>");
-					Assert.True(NullModem.WaitFor(() => lstrStatus == "run"));
-				}
-				finally
-				{
-					lobjLink.Dispose();
-				}
-			}
+				lobjLine.Send("STA<run>");
+				Assert.True(NullModem.WaitFor(() => lstrStatus == "run"));
+			});
 		}
 
 		[Fact]
 		public void DebugAndTraceLogTheCommand()
 		{
 			string lstrLogPath = Utility.LogPath;
-			Utility.LogPath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "logs" + System.Guid.NewGuid().ToString("N"))).FullName;
-			using (NullModem lobjLine = new NullModem(26))
+			Utility.LogPath = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "logs" + Guid.NewGuid().ToString("N"))).FullName;
+			try
 			{
-				clsInterProcIO lobjLink = Link(26);
-				byte lbytErrorCode;
-				try
+				OnLink(26, (lobjLine, lobjLink) =>
 				{
+					byte lbytErrorCode;
 					lobjLink.Debug = true;
 					lobjLink.Trace = true;
 					Assert.True(lobjLink.SendCommand("RS", "12", out lbytErrorCode, 1, 0, false));
 					Assert.Contains("\tCMD - CMDRS<12>", File.ReadAllText(Path.Combine(Utility.LogPath, "~Dalleno.CE.DeviceIO.event.log")));
 					Assert.Contains("\t>> CMDRS<12>", File.ReadAllText(Path.Combine(Utility.LogPath, "~Dalleno.CE.DeviceIO.trace.log")));
-				}
-				finally
-				{
-					lobjLink.Dispose();
-					Directory.Delete(Utility.LogPath, true);
-					Utility.LogPath = lstrLogPath;
-				}
+				});
+			}
+			finally
+			{
+				Directory.Delete(Utility.LogPath, true);
+				Utility.LogPath = lstrLogPath;
 			}
 		}
 	}
