@@ -195,7 +195,7 @@ int SetCommState(int handle, DCB *dcb)
 }
 
 /* gathers bytes until the line is quiet for ReadIntervalTimeout, within the total timeout;
-   with no timeouts set it returns what is waiting */
+   with no read timeouts set it waits, as Windows does, for all count bytes (or for CloseHandle) */
 int ReadFile(int handle, unsigned char *buffer, int count, int *read_count, int overlapped)
 {
 	struct port *p = find(handle);
@@ -205,7 +205,7 @@ int ReadFile(int handle, unsigned char *buffer, int count, int *read_count, int 
 	COMMTIMEOUTS t = p->timeouts;
 	unsigned total = t.ReadTotalTimeoutMultiplier * count + t.ReadTotalTimeoutConstant;
 	long long deadline = now_ms() + total;
-	int got = 0, fd = p->fd;
+	int got = 0, fd = p->fd, forever = !total && !t.ReadIntervalTimeout;
 	while (got < count) {
 		int wait = -1;
 		if (total) {
@@ -215,10 +215,13 @@ int ReadFile(int handle, unsigned char *buffer, int count, int *read_count, int 
 		}
 		if (got > 0 && t.ReadIntervalTimeout && (wait < 0 || (int)t.ReadIntervalTimeout < wait))
 			wait = t.ReadIntervalTimeout;
-		if (!total && !t.ReadIntervalTimeout)
-			wait = 0;
+		if (forever)
+			wait = 10; /* in slices, so that CloseHandle ends the read */
 		struct pollfd pfd = {fd, POLLIN, 0};
-		if (poll(&pfd, 1, wait) <= 0 || !(pfd.revents & POLLIN))
+		int ready = poll(&pfd, 1, wait);
+		if (ready == 0 && forever && p->handle == handle)
+			continue;
+		if (ready <= 0 || !(pfd.revents & POLLIN))
 			break;
 		ssize_t n = read(fd, buffer + got, count - got);
 		if (n < 0 && errno != EAGAIN) {
@@ -228,8 +231,6 @@ int ReadFile(int handle, unsigned char *buffer, int count, int *read_count, int 
 		if (n <= 0)
 			break;
 		got += n;
-		if (!total && !t.ReadIntervalTimeout)
-			break;
 	}
 	*read_count = got;
 	return 1;
@@ -270,8 +271,8 @@ int SetCommMask(int handle, int mask)
 	return 1;
 }
 
-/* EV_RXCHAR while bytes wait; EV_TXEMPTY (if the mask asks for it) once written bytes have
-   drained; no event after WAIT_MS */
+/* EV_RXCHAR while bytes wait and EV_TXEMPTY (if the mask asks for it) once written bytes have
+   drained, both in one wait when both hold; no event after WAIT_MS */
 int WaitCommEvent(int handle, int *event, void *overlapped)
 {
 	struct port *p = find(handle);
@@ -281,11 +282,11 @@ int WaitCommEvent(int handle, int *event, void *overlapped)
 	for (long long end = now_ms() + WAIT_MS; now_ms() < end && p->handle == handle;) {
 		int waiting = 0, queued = 0;
 		if ((p->mask & EV_RXCHAR) && ioctl(p->fd, FIONREAD, &waiting) == 0 && waiting > 0)
-			*event = EV_RXCHAR;
-		else if ((p->mask & EV_TXEMPTY) && p->txpending && now_ms() - p->txdone >= TXEMPTY_MS
+			*event |= EV_RXCHAR;
+		if ((p->mask & EV_TXEMPTY) && p->txpending && now_ms() - p->txdone >= TXEMPTY_MS
 			&& ioctl(p->fd, TIOCOUTQ, &queued) == 0 && queued == 0) {
 			p->txpending = 0;
-			*event = EV_TXEMPTY;
+			*event |= EV_TXEMPTY;
 		}
 		if (*event)
 			return 1;

@@ -113,6 +113,11 @@ namespace Dalleno.CE.Control
 
 				
 				CEAPI.GetCommTimeouts(hComm, ref ctPorts);
+				// Reads return once the line has been quiet for 10 ms, so short messages are not
+				// held back until the 1024-byte buffer is full.
+				ctPorts.ReadIntervalTimeout = 10;
+				ctPorts.ReadTotalTimeoutMultiplier = 1;
+				ctPorts.ReadTotalTimeoutConstant = 10;
 				ctPorts.WriteTotalTimeoutMultiplier = 5;
 				// Each write may take up to 2000 ms plus 5 ms per byte. For example, 100 bytes
 				// allow 2500 ms before WriteFile returns.

@@ -113,6 +113,16 @@ namespace Dalleno.CE.Control
 					this.Close();
 					throw new System.ApplicationException(Utility.GetGlobalString("Comm Port 2 Can Not Be Opened"));
 				}
+
+				// Reads return once the line has been quiet for 10 ms, so a short message is passed
+				// on at once instead of waiting for a full buffer.
+				CEAPI.COMMTIMEOUTS ctPorts = new CEAPI.COMMTIMEOUTS();
+				CEAPI.GetCommTimeouts(hComm1, ref ctPorts);
+				ctPorts.ReadIntervalTimeout = 10;
+				ctPorts.ReadTotalTimeoutMultiplier = 1;
+				ctPorts.ReadTotalTimeoutConstant = 10;
+				CEAPI.SetCommTimeouts(hComm1, ref ctPorts);
+				CEAPI.SetCommTimeouts(hComm2, ref ctPorts);
 				
 				if(!SetPortSettings((uint)BaudRate, FlowControl, Parity, ByteSize, StopBits))
 				{
