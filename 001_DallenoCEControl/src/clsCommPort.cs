@@ -165,7 +165,8 @@ namespace Dalleno.CE.Control
 			dcb.fParity = (uint)(parity > 0 ? 1 : 0);
 			dcb.fBinary = dcb.fDtrControl = dcb.fTXContinueOnXoff = 1;
 			iFlow=flowControl == (byte)enuFlowControl.Hardware   ? 1 : 0;
-			dcb.fAbortOnError = dcb.fOutxCtsFlow = (uint) iFlow;
+			// Abort-on-error stays off: nothing here calls ClearCommError.
+			dcb.fOutxCtsFlow = (uint) iFlow;
 			sFlow =flowControl == (byte)enuFlowControl.XOnXOff ? 1 : 0;
 			dcb.fInX = dcb.fOutX = (uint) sFlow;
 			dcb.fRtsControl =  (uint)(flowControl == (byte)enuFlowControl.Hardware ? 0x2 : 0x1);

@@ -162,7 +162,9 @@ namespace Dalleno.CE.Control
 			dcb1.fParity = (uint)(parity > 0 ? 1 : 0);
 			dcb1.fBinary = dcb1.fDtrControl = dcb1.fTXContinueOnXoff = 1;
 			iFlow=flowControl == (byte)enuFlowControl.Hardware   ? 1 : 0;
-			dcb1.fAbortOnError = dcb1.fOutxCtsFlow = (uint) iFlow;
+			// Abort-on-error stays off: nothing here calls ClearCommError, so one line error would
+			// stop every later read and write.
+			dcb1.fOutxCtsFlow = (uint) iFlow;
 			sFlow =flowControl == (byte)enuFlowControl.XOnXOff ? 1 : 0;
 			dcb1.fInX = dcb1.fOutX = (uint) sFlow;
 			// 0x2 selects RTS handshake for RTS/CTS. Otherwise RTS is simply held on (0x1).
@@ -183,7 +185,7 @@ namespace Dalleno.CE.Control
 			dcb2.Parity = parity;
 			dcb2.fParity = (uint)(parity > 0 ? 1 : 0);
 			dcb2.fBinary = dcb2.fDtrControl = dcb2.fTXContinueOnXoff = 1;
-			dcb2.fAbortOnError = dcb2.fOutxCtsFlow = (uint) iFlow;
+			dcb2.fOutxCtsFlow = (uint) iFlow;
 			dcb2.fInX = dcb2.fOutX = (uint) sFlow;
 			dcb2.fRtsControl =  (uint)(flowControl == (byte)enuFlowControl.Hardware ? 0x2 : 0x1);
 			dcb2.XonLim = 2048;
