@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using Xunit;
 using ControlPort = Dalleno.CE.Control.clsCommPort;
 using BufferedPort = Dalleno.CE.DeviceIO.clsCommPort;
@@ -47,6 +48,15 @@ namespace Dalleno.CE.Tests
 					Assert.True(lobjPort.Write(new byte[] { 1, 2, 200 }));
 					Assert.Equal(new byte[] { 1, 2, 200 }, lobjLine.Receive(3));
 					Assert.True(NullModem.WaitFor(() => lobjPort.TxBufEmpty));
+
+					// the handler answers, and more data comes while it runs: both events in one wait
+					ControlPort.CommPortHandler lobjReply = pstrData => { if (pstrData == "ping") { lobjPort.Write("pong"); Thread.Sleep(200); } };
+					lobjPort.EDataAvailable += lobjReply;
+					lobjLine.Send("ping");
+					Assert.Equal("pong", lobjLine.ReceiveText(4));
+					lobjLine.Send("next");
+					Assert.True(NullModem.WaitFor(() => lobjPort.TxBufEmpty));
+					lobjPort.EDataAvailable -= lobjReply;
 
 					Assert.True(lobjPort.UpdateBaud(9600));
 					Assert.Equal("9600", Output("stty", "-F " + lobjLine.ComPath + " speed"));

@@ -332,6 +332,12 @@ namespace Dalleno.CE.Control
 			
 				CEAPI.WaitCommEvent(this.hComm, ref dwEvtMask, ref ov );
 				
+				// Both events can come in one wait. Transmit-empty is taken first, so a reply
+				// written by a data handler below leaves TxBufEmpty false.
+				if( (dwEvtMask & CEAPI.EV_TXEMPTY) == CEAPI.EV_TXEMPTY )
+				{
+					TxBufEmpty = true;	
+				}
 				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR && (hComm != -1) )
 				{
 					//raise activity event
@@ -345,10 +351,6 @@ namespace Dalleno.CE.Control
 
 					}
 					CheckComPort();
-				}
-				else if( (dwEvtMask & CEAPI.EV_TXEMPTY) == CEAPI.EV_TXEMPTY )
-				{
-					TxBufEmpty = true;	
 				}
 			}
 			Thread.Sleep(0);
