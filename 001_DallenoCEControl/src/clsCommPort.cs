@@ -21,6 +21,7 @@ namespace Dalleno.CE.Control
 
 		private int hComm;
 		private byte[] marrBufBytes;
+		private Decoder mobjDecoder;
 		private System.Threading.Thread ListeningThread;
 		private bool mblnCanRead;
 
@@ -136,6 +137,8 @@ namespace Dalleno.CE.Control
 					throw new System.ApplicationException(Utility.GetGlobalString("Comm Port Can Not Be Configured: ") + CEAPI.GetLastError().ToString());
 				}
 				
+				// One decoder for the port's whole stream keeps a character split across reads whole.
+				mobjDecoder = Encoding.GetDecoder();
 				ListeningThread = new Thread(new ThreadStart(CommLoop));
 				ListeningThread.Start();
 
@@ -379,9 +382,10 @@ namespace Dalleno.CE.Control
 					}
 
 					CEAPI.ReadFile(hComm, marrBufBytes, marrBufBytes.Length, ref cntBytes, 0);
-					// Each chunk is decoded on its own, so a multi-byte UTF-8 character split
-					// across two reads decodes incorrectly.
-					thisRead = Encoding.GetString(marrBufBytes, 0, cntBytes);
+					// The decoder holds back the start of a character split across two reads
+					// until the rest arrives.
+					char[] arrChars = new char[Encoding.GetMaxCharCount(marrBufBytes.Length)];
+					thisRead = new string(arrChars, 0, mobjDecoder.GetChars(marrBufBytes, 0, cntBytes, arrChars, 0));
 					if(TraceOn)
 					{
 						Utility.LogTrace("<<" + thisRead);
@@ -392,7 +396,7 @@ namespace Dalleno.CE.Control
 
 						cntBytes = 0;
 						CEAPI.ReadFile(hComm, marrBufBytes, marrBufBytes.Length, ref cntBytes, 0);
-						thisRead = Encoding.GetString(marrBufBytes, 0, cntBytes);
+						thisRead = new string(arrChars, 0, mobjDecoder.GetChars(marrBufBytes, 0, cntBytes, arrChars, 0));
 
 						if(TraceOn)
 						{
