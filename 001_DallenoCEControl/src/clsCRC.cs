@@ -17,8 +17,8 @@ namespace Dalleno.CE.Control
 			{
 
             // The table entry for index q is the CRC of byte q fed through 8 shift steps starting
-            // from zero.
-            crc_table = new ushort[256];
+            // from zero. The table is filled locally and published only once complete.
+            ushort[] table = new ushort[256];
 
             for (ushort q = 0; q <= 255; q++)
             {
@@ -38,8 +38,9 @@ namespace Dalleno.CE.Control
                     }
                     two = (ushort)(two << 1 & 0xffff);
                 }
-                crc_table[q] = crc;
+                table[q] = crc;
             }
+            crc_table = table;
 			}
 			catch(Exception ex)
 			{
@@ -53,7 +54,7 @@ namespace Dalleno.CE.Control
 			{
 
             // The table is built lazily on first use. Two threads making that first call at the
-            // same time may both build it.
+            // same time may both build it, but neither sees it before it is full.
             if (crc_table == null)
                 init_crc_table();
 
