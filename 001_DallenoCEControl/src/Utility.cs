@@ -64,11 +64,10 @@ namespace Dalleno.CE.Control
 				else
 					lflinfo = new FileInfo(MainPath + @"\~Dalleno.CE.Control.error.log");
 
-				StreamWriter lstmWriter = lflinfo.AppendText();
-
-				lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrWhere + ";\t" + ex.Message);
-
-				lstmWriter.Close();
+				using (StreamWriter lstmWriter = lflinfo.AppendText())
+				{
+					lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrWhere + ";\t" + ex.Message);
+				}
 			}
 			catch
 			{
@@ -88,11 +87,10 @@ namespace Dalleno.CE.Control
 				else
 					lflinfo = new FileInfo(MainPath + @"\~Dalleno.CE.Control.error.log");
 
-				StreamWriter lstmWriter = lflinfo.AppendText();
-
-				lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrWhere + ";\t" + pstrMessage);
-
-				lstmWriter.Close();
+				using (StreamWriter lstmWriter = lflinfo.AppendText())
+				{
+					lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrWhere + ";\t" + pstrMessage);
+				}
 			}
 			catch
 			{
@@ -114,10 +112,10 @@ namespace Dalleno.CE.Control
 				else
 					lflinfo = new FileInfo(MainPath + @"\~Dalleno.CE.Control.event.log");
 
-				StreamWriter lstmWriter = lflinfo.AppendText();
-
-				lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrMessage);
-				lstmWriter.Close();
+				using (StreamWriter lstmWriter = lflinfo.AppendText())
+				{
+					lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrMessage);
+				}
 			}
 			catch
 			{
@@ -135,11 +133,10 @@ namespace Dalleno.CE.Control
 				else
 					lflinfo = new FileInfo(MainPath + @"\~Dalleno.CE.Control.trace.log");
 
-				StreamWriter lstmWriter = lflinfo.AppendText();
-
-				lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrMessage);
-
-				lstmWriter.Close();
+				using (StreamWriter lstmWriter = lflinfo.AppendText())
+				{
+					lstmWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrMessage);
+				}
 			}
 			catch
 			{
