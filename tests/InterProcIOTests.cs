@@ -148,9 +148,10 @@ namespace Dalleno.CE.Tests
 			OnLink(25, (lobjLine, lobjLink) =>
 			{
 				string lstrStatus = null;
-				lobjLink.EStatusAvailable += pstrData => lstrStatus = pstrData;
+				lobjLink.EStatusAvailable += pstrData => { lstrStatus = pstrData; lobjLink.SendResponse(128, pstrData); };
 				lobjLine.Send("STA<run>");
 				Assert.True(NullModem.WaitFor(() => lstrStatus == "run"));
+				Assert.Equal("RSP\u0080<run>", lobjLine.ReceiveText(9));
 			});
 		}
 

@@ -729,13 +729,13 @@ namespace Dalleno.CE.DeviceIO
 							Utility.LogTrace("<<", marrBufBytes, iBytesRead);
 						}
 					}
+					// Released before EDataAvailable, so a handler can write its reply; the
+					// listener reads no more until the handler returns.
+					mblnCanRead = true;
 					if((mcolDataInBuffer.Count > 0)&& (EDataAvailable != null))
 					{
 						EDataAvailable();
 					}
-					// Released only after EDataAvailable returns, so handlers run while reads and
-					// writes are blocked.
-					mblnCanRead = true;
 				}
 				else
 				{
