@@ -39,6 +39,8 @@ namespace Dalleno.CE.Tests
 			Assert.Equal(arrCRC[0] * 256 + arrCRC[1], Utility.CalcCRC16(arrData, 0, arrData.Length - 1));
 			Assert.NotEqual(0, arrCRC[0] * 256 + arrCRC[1]);
 			Assert.True(Utility.CheckCRC16(arrData, 0, arrData.Length - 1, arrCRC[0], arrCRC[1]));
+			// CRC-16/X-25 (0x1021 reflected, init and final XOR 0xFFFF): check value of "123456789"
+			Assert.Equal(new byte[] { 0x90, 0x6E }, Utility.CalcCRC16AsByteArray(Utility.StringToByteArray("123456789")));
 			Assert.NotEqual(Utility.CalcCRC16(arrData, 0, 3), Utility.CalcCRC16(arrData, 0, 4));
 			arrData[2] ^= 1;
 			Assert.False(Utility.CheckCRC16(arrData, 0, arrData.Length - 1, arrCRC[0], arrCRC[1]));

@@ -362,7 +362,8 @@ namespace Dalleno.CE.DeviceIO
       }
 
       /// <summary>
-      /// build the checksum lookup table
+      /// build the checksum lookup table: polynomial 0x1021 reflected (0x8408), which with the
+      /// inversions in update_crc gives the standard CRC-16/X-25
       /// </summary>
       private static void init_crc_table()
       {
@@ -375,7 +376,7 @@ namespace Dalleno.CE.DeviceIO
                for (int y = 0; y < 8; y++)
                {
                   if ((intValue & 1) == 1)
-                     intValue = (ushort)(0xEDB88320L ^ (intValue >> 1));
+                     intValue = (ushort)(0x8408 ^ (intValue >> 1));
                   else
                      intValue >>= 1;
                }
