@@ -44,9 +44,10 @@ namespace Dalleno.CE.DeviceIO
             else
                objFile = new FileInfo(MainPath + "\\~CEIO.error.log");
 
-            StreamWriter objWriter = objFile.AppendText();
-            objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrWhere + ":\t" + pstrException);
-            objWriter.Close();
+            using (StreamWriter objWriter = objFile.AppendText())
+            {
+               objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrWhere + ":\t" + pstrException);
+            }
          }
          catch
          {
@@ -69,9 +70,10 @@ namespace Dalleno.CE.DeviceIO
             else
                objFile = new FileInfo(MainPath + "\\~Dalleno.CE.DeviceIO.event.log");
 
-            StreamWriter objWriter = objFile.AppendText();
-            objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrMessage);
-            objWriter.Close();
+            using (StreamWriter objWriter = objFile.AppendText())
+            {
+               objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrMessage);
+            }
          }
          catch (Exception exc)
          {
@@ -100,10 +102,11 @@ namespace Dalleno.CE.DeviceIO
             else
                objFile = new FileInfo(MainPath + "\\~Dalleno.CE.DeviceIO.trace.log");
 
-            StreamWriter objWriter = objFile.AppendText();
-            string strData = ByteArrayToString(parrBytes, pintNumber);
-            objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrDirection + " " + strData);
-            objWriter.Close();
+            using (StreamWriter objWriter = objFile.AppendText())
+            {
+               string strData = ByteArrayToString(parrBytes, pintNumber);
+               objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrDirection + " " + strData);
+            }
          }
          catch (Exception exc)
          {
@@ -121,9 +124,10 @@ namespace Dalleno.CE.DeviceIO
          {
             // This overload always writes under MainPath and ignores LogPath.
             FileInfo objFile = new FileInfo(MainPath + "\\~Dalleno.CE.DeviceIO.trace.log");
-            StreamWriter objWriter = objFile.AppendText();
-            objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrDirection + " " + Convert.ToChar(pByte).ToString());
-            objWriter.Close();
+            using (StreamWriter objWriter = objFile.AppendText())
+            {
+               objWriter.WriteLine(DateTime.Now.ToShortDateString() + " " + DateTime.Now.ToLongTimeString() + ":\t" + pstrDirection + " " + Convert.ToChar(pByte).ToString());
+            }
          }
          catch (Exception exc)
          {
