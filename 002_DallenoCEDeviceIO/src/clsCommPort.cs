@@ -47,7 +47,8 @@ namespace Dalleno.CE.DeviceIO
 				// -1 means "not open"; Opened, Close and the listener loop all test for it.
 				hComm = -1;
 				TraceOn = false;
-				mcolDataInBuffer = new System.Collections.ArrayList();	//global def
+				// Synchronized, since the listener thread adds while callers read and clear.
+				mcolDataInBuffer = System.Collections.ArrayList.Synchronized(new System.Collections.ArrayList());	//global def
 				mintBufferPointer = 0;
 				PortNum = pintCom;
 				BaudRate = 9600;
@@ -92,8 +93,8 @@ namespace Dalleno.CE.DeviceIO
 			get{ return(hComm != -1);}
 		}
 		/// <summary>
-		/// Returns the live list, not a copy; the listener thread may append to it while the caller
-		/// reads.
+		/// Returns the live, synchronized list, not a copy; the listener thread may append to it
+		/// while the caller reads.
 		/// </summary>
 		public System.Collections.ArrayList Buffer
 		{
