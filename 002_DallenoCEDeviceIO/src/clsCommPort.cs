@@ -168,7 +168,8 @@ namespace Dalleno.CE.DeviceIO
 				dcbLocal.fBinary = 1;
 				dcbLocal.fDtrControl = 1;
 				dcbLocal.fTXContinueOnXoff = 1;
-				dcbLocal.fAbortOnError = dcbLocal.fOutxCtsFlow = (uint)(flowControl==2?1:0);
+				// Abort-on-error stays off: nothing here calls ClearCommError.
+				dcbLocal.fOutxCtsFlow = (uint)(flowControl==2?1:0);
 				dcbLocal.fInX = dcbLocal.fOutX = (uint)(flowControl==1?1:0);
 				// RTS control 2 is handshake mode when CTS flow is on; otherwise 1 keeps RTS
 				// asserted.
