@@ -119,6 +119,11 @@ namespace Dalleno.CE.Tests
 				Answer(lobjLine, 7, "RSP\u0080<");
 				Assert.False(lobjLink.SendBinaryCommand("CT", new byte[0], out lbytErrorCode, 1, 3, true));
 				Assert.Equal(5, lbytErrorCode);
+
+				// timeout 0 means 10 s, for the data as well: data 1 s after the RSP is in time
+				Task.Run(() => { lobjLine.ReceiveText(7); lobjLine.Send("RSP\u0080<"); Task.Delay(1000).Wait(); lobjLine.Send("\u0004"); });
+				Assert.True(lobjLink.SendCommand("CT", "", out lbytErrorCode, 0, 1, true));
+				Assert.Equal(128, lbytErrorCode);
 			});
 		}
 

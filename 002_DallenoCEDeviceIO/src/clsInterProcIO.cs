@@ -312,7 +312,7 @@ namespace Dalleno.CE.DeviceIO
                //wait for data to be returned
 
                //set the timeout
-               SetExceptionTime(pintTimeOut*1000);
+               SetExceptionTime(pintTimeOut == 0 ? 10000 : pintTimeOut*1000);
 
                //wait for response data
                while (mudtCommsStatus == enuCommsStatus.ioReceivingData)
@@ -505,7 +505,7 @@ namespace Dalleno.CE.DeviceIO
 					//wait for data to be returned
 
 					//set the timeout
-					SetExceptionTime(pintTimeOut*1000);
+					SetExceptionTime(pintTimeOut == 0 ? 10000 : pintTimeOut*1000);
 
 					//wait for response data
 					while (mudtCommsStatus == enuCommsStatus.ioReceivingData)
