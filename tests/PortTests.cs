@@ -155,8 +155,10 @@ namespace Dalleno.CE.Tests
 					Assert.Equal(new byte[] { 1, 200, 3 }, lobjLine.Receive(3));
 					lobjPort.Write(new byte[] { 5, 6 });
 					Assert.Equal(new byte[] { 5, 6 }, lobjLine.Receive(2));
-					lobjLine.Send("q");
-					Assert.True(NullModem.WaitFor(() => lobjPort.BufferSize == 1));
+					lobjLine.Send("STA<1>RSP\u0080<");
+					Assert.True(NullModem.WaitFor(() => lobjPort.BufferSize == 11));
+					Assert.True(lobjPort.ReadRSPOnly(out lintEC));
+					Assert.Equal(128, lintEC);
 					lobjPort.ClearBuffer();
 					Assert.Equal(0, lobjPort.BufferSize);
 					Assert.True(lobjPort.UpdateBaud(19200));

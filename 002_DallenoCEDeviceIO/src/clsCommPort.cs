@@ -546,10 +546,10 @@ namespace Dalleno.CE.DeviceIO
 			{
 				if(mcolDataInBuffer.Count >=5)
 				{
-					// The string is built with offset 10 while the pointer is set from the index
-					// in that string, so the two positions match only when
-					// Utility.ByteArrayToString maps them one to one.
-					string Data = Utility.ByteArrayToString(mcolDataInBuffer, 10);
+					// The whole buffer is converted one character per byte, as in ReadRSP, so an
+					// index in the string is the same index in the buffer, and a frame buffered
+					// ahead of the RSP does not hide it.
+					string Data = Utility.ByteArrayToString(mcolDataInBuffer, 0);
 					int staPos = Data.LastIndexOf("RSP");
 					if(staPos>-1)
 					{
