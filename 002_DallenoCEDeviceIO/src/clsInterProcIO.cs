@@ -744,10 +744,9 @@ namespace Dalleno.CE.DeviceIO
       private void ReceiveData()
       {
          // Publishes each buffered byte and, once the expected count is reached, returns to
-         // ioGeneral and reports 128. The loop keeps reading even after that, so extra bytes still
-         // in the buffer are published too.
+         // ioGeneral and reports 128 once. Bytes beyond the expected count are not published.
          byte bytData;
-         while (mobjCommPort.ReadByteFromBuffer(out bytData)==true)
+         while (mintDataBytesReceived < mintDataBytesExpected && mobjCommPort.ReadByteFromBuffer(out bytData)==true)
          {
             mintDataBytesReceived++;
             if (EBinDataAvailable != null)
