@@ -221,16 +221,15 @@ namespace Dalleno.CE.DeviceIO
       }
 
       /// <summary>
-      /// copy part of a byte array, the whole array when pintNumber is 0
+      /// copy part of a byte array, the rest of it from pintStart when pintNumber is 0
       /// </summary>
       public static byte[] ByteArrayToByteArray(byte[] parrBytesIn, int pintStart, int pintNumber)
       {
          try
          {
-            // A count of 0 copies the whole array from index 0 onward; an empty array returns
-            // null.
+            // A count of 0 copies from pintStart to the end; nothing left to copy returns null.
             if (pintNumber == 0)
-               pintNumber = parrBytesIn.Length;
+               pintNumber = parrBytesIn.Length - pintStart;
             if (pintNumber == 0)
                return null;
 
