@@ -269,13 +269,12 @@ namespace Dalleno.CE.DeviceIO
 		#endregion
 		#region OVERLAPPED from winbase.h
 		/// <summary>
-		/// Layout must match the native OVERLAPPED; publicHigh sits where the native InternalHigh
-		/// field is.
+		/// Layout must match the native OVERLAPPED.
 		/// </summary>
 		public struct	OVERLAPPED //WinBase.h
 		{
 		public Int32	Internal;
-		public Int32	publicHigh;
+		public Int32	InternalHigh;
 		public Int32	Offset;
 		public Int32	OffsetHigh;
 		public Int32	hEvent;
