@@ -43,7 +43,7 @@ namespace Dalleno.CE.Control
 		{
 			try
 			{
-				hComm = -1;
+				hComm = CEAPI.INVALID_HANDLE_VALUE;
 				TraceOn = false;
 				PortNum = pintCom;
 				TxBufEmpty = true;
@@ -88,7 +88,7 @@ namespace Dalleno.CE.Control
 		{
 			get
 			{
-				if(hComm==-1)
+				if(hComm==CEAPI.INVALID_HANDLE_VALUE)
 					return false;
 				else
 					return true;
@@ -107,7 +107,7 @@ namespace Dalleno.CE.Control
 				}
 				hComm = CEAPI.CreateFile("COM" + PortNum.ToString() + ":", CEAPI.GENERIC_READ | CEAPI.GENERIC_WRITE, 0, 0, 
 				    CEAPI.OPEN_EXISTING, 0, 0);
-				if(hComm == -1)
+				if(hComm == CEAPI.INVALID_HANDLE_VALUE)
 				{
 					throw new System.ApplicationException(Utility.GetGlobalString("Comm Port Can Not Be Opened"));
 				}
@@ -185,7 +185,7 @@ namespace Dalleno.CE.Control
 		/// </summary>
 		public bool UpdateBaud(int pintBaud)
 		{
-			if(this.hComm != -1)
+			if(this.hComm != CEAPI.INVALID_HANDLE_VALUE)
 			{
 				this.BaudRate = pintBaud;
 				// Re-applies every stored setting, not just the baud rate. Other fields changed
@@ -205,7 +205,7 @@ namespace Dalleno.CE.Control
 				try
 				{
 					mblnCanRead = false;
-					if(hComm != -1)
+					if(hComm != CEAPI.INVALID_HANDLE_VALUE)
 					{
 						if(this.ListeningThread != null)
 						{
@@ -219,13 +219,13 @@ namespace Dalleno.CE.Control
 				}
 				finally
 				{
-					hComm = -1;
+					hComm = CEAPI.INVALID_HANDLE_VALUE;
 				}
 			}
 			catch(Exception ex)
 			{
 				Utility.LogError("clsComport.Close", ex.Message);
-				hComm = -1;
+				hComm = CEAPI.INVALID_HANDLE_VALUE;
 			}
 		}
 
@@ -235,7 +235,7 @@ namespace Dalleno.CE.Control
 			try
 			{
 
-				if(this.hComm != -1)
+				if(this.hComm != CEAPI.INVALID_HANDLE_VALUE)
 				{
 					// Clearing mblnCanRead keeps the listening thread from reading while the write
 					// is in progress.
@@ -280,7 +280,7 @@ namespace Dalleno.CE.Control
 					return false;
 				}
 				
-				if(this.hComm != -1)
+				if(this.hComm != CEAPI.INVALID_HANDLE_VALUE)
 				{
 					this.mblnCanRead = false;
 					int Written = 0;
@@ -327,7 +327,7 @@ namespace Dalleno.CE.Control
 			int dwEvtMask = 0;
 			CEAPI.OVERLAPPED ov = new CEAPI.OVERLAPPED();
 
-			while(this.hComm != -1)
+			while(this.hComm != CEAPI.INVALID_HANDLE_VALUE)
 			{
 				// This mask differs from the passthrough mask, so EV_TXEMPTY can be reported here.
 				CEAPI.SetCommMask(this.hComm, 0x17D);
@@ -341,7 +341,7 @@ namespace Dalleno.CE.Control
 				{
 					TxBufEmpty = true;	
 				}
-				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR && (hComm != -1) )
+				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR && (hComm != CEAPI.INVALID_HANDLE_VALUE) )
 				{
 					//raise activity event
 					if(EActivity != null)
@@ -349,7 +349,7 @@ namespace Dalleno.CE.Control
 
 					// Busy-waits without yielding until Write or a previous read restores
 					// mblnCanRead.
-					while(!mblnCanRead && (hComm != -1))
+					while(!mblnCanRead && (hComm != CEAPI.INVALID_HANDLE_VALUE))
 					{
 
 					}
@@ -366,7 +366,7 @@ namespace Dalleno.CE.Control
 			try
 			{
                 
-				if(hComm != -1 && mblnCanRead)
+				if(hComm != CEAPI.INVALID_HANDLE_VALUE && mblnCanRead)
 				{
 					string retStr = "";
 					string thisRead = "";
@@ -415,7 +415,7 @@ namespace Dalleno.CE.Control
 	
 					this.mblnCanRead = true;
 				}
-				else if(hComm == -1)
+				else if(hComm == CEAPI.INVALID_HANDLE_VALUE)
 				{
 					Utility.LogEvent("ComPort: COM" + PortNum.ToString() + " has an invalid handle.");
 				}

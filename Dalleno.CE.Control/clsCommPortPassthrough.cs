@@ -37,8 +37,8 @@ namespace Dalleno.CE.Control
 
 				// -1 marks "not open". Both the listening loops and the Opened property test for
 				// it.
-				hComm1 = -1;
-				hComm2 = -1;
+				hComm1 = CEAPI.INVALID_HANDLE_VALUE;
+				hComm2 = CEAPI.INVALID_HANDLE_VALUE;
 
 				PortNum1 = pintCom1;
 				PortNum2 = pintCom2;
@@ -87,7 +87,7 @@ namespace Dalleno.CE.Control
 		{
 			get
 			{
-				if((hComm1 == -1) || (hComm2 == -1))
+				if((hComm1 == CEAPI.INVALID_HANDLE_VALUE) || (hComm2 == CEAPI.INVALID_HANDLE_VALUE))
 					return false;
 				else
 					return true;
@@ -100,14 +100,14 @@ namespace Dalleno.CE.Control
 			{
 				hComm1 = CEAPI.CreateFile("COM" + PortNum1.ToString() + ":", CEAPI.GENERIC_READ | CEAPI.GENERIC_WRITE, 0, 0, 
 					CEAPI.OPEN_EXISTING, 0, 0);
-				if(hComm1 == -1)
+				if(hComm1 == CEAPI.INVALID_HANDLE_VALUE)
 				{
 					throw new System.ApplicationException(Utility.GetGlobalString("Comm Port 1 Can Not Be Opened"));
 				}
 
 				hComm2 = CEAPI.CreateFile("COM" + PortNum2.ToString() + ":", CEAPI.GENERIC_READ | CEAPI.GENERIC_WRITE, 0, 0, 
 					CEAPI.OPEN_EXISTING, 0, 0);
-				if(hComm2 == -1)
+				if(hComm2 == CEAPI.INVALID_HANDLE_VALUE)
 				{
 					// Closing releases port 1, which is already open, before the error is thrown.
 					this.Close();
@@ -205,7 +205,7 @@ namespace Dalleno.CE.Control
 		{
 			try
 			{
-				if((hComm1 != -1))
+				if((hComm1 != CEAPI.INVALID_HANDLE_VALUE))
 				{
 					if(this.ListeningThread1 != null)
 					{
@@ -216,7 +216,7 @@ namespace Dalleno.CE.Control
 					CEAPI.CloseHandle(hComm1);
 				}
 
-				if((hComm2 != -1))
+				if((hComm2 != CEAPI.INVALID_HANDLE_VALUE))
 				{
 					if(this.ListeningThread2 != null)
 					{
@@ -228,13 +228,13 @@ namespace Dalleno.CE.Control
 			catch(Exception ex)
 			{
 				Utility.LogError("clsComportPassthrough.Close", ex.Message);
-				hComm1 = -1;
-				hComm2 = -1;
+				hComm1 = CEAPI.INVALID_HANDLE_VALUE;
+				hComm2 = CEAPI.INVALID_HANDLE_VALUE;
 			}
 			finally
 			{
-				hComm1 = -1;
-				hComm2 = -1;
+				hComm1 = CEAPI.INVALID_HANDLE_VALUE;
+				hComm2 = CEAPI.INVALID_HANDLE_VALUE;
 			}
 		}
 
@@ -244,7 +244,7 @@ namespace Dalleno.CE.Control
 			int dwEvtMask = 0;
 			CEAPI.OVERLAPPED ov = new CEAPI.OVERLAPPED();
 
-			while(this.hComm1 != -1)
+			while(this.hComm1 != CEAPI.INVALID_HANDLE_VALUE)
 			{
 				// The mask is set again on every pass. Only EV_RXCHAR is acted on, and other
 				// events just repeat the loop.
@@ -255,7 +255,7 @@ namespace Dalleno.CE.Control
 
 				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR )
 				{
-					if(hComm1 != -1)
+					if(hComm1 != CEAPI.INVALID_HANDLE_VALUE)
 					{
 						this.CheckComPort1();
 					}
@@ -269,7 +269,7 @@ namespace Dalleno.CE.Control
 			int dwEvtMask = 0;
 			CEAPI.OVERLAPPED ov = new CEAPI.OVERLAPPED();
 
-			while(this.hComm2 != -1)
+			while(this.hComm2 != CEAPI.INVALID_HANDLE_VALUE)
 			{
 				CEAPI.SetCommMask(this.hComm2, 0x179);
 				dwEvtMask = 0;
@@ -278,7 +278,7 @@ namespace Dalleno.CE.Control
 
 				if( (dwEvtMask & CEAPI.EV_RXCHAR) == CEAPI.EV_RXCHAR )
 				{
-					if(hComm2 != -1)
+					if(hComm2 != CEAPI.INVALID_HANDLE_VALUE)
 					{
 						this.CheckComPort2();
 					}
@@ -294,7 +294,7 @@ namespace Dalleno.CE.Control
 
 			try
 			{
-				if(hComm1 != -1)
+				if(hComm1 != CEAPI.INVALID_HANDLE_VALUE)
 				{
 					if(marrBufBytes1 == null)
 					{
@@ -337,7 +337,7 @@ namespace Dalleno.CE.Control
 
 			try
 			{
-				if(hComm2 != -1)
+				if(hComm2 != CEAPI.INVALID_HANDLE_VALUE)
 				{
 					if(marrBufBytes2 == null)
 					{

@@ -45,7 +45,7 @@ namespace Dalleno.CE.DeviceIO
 			try
 			{
 				// -1 means "not open"; Opened, Close and the listener loop all test for it.
-				hComm = -1;
+				hComm = CEAPI.INVALID_HANDLE_VALUE;
 				TraceOn = false;
 				// Synchronized, since the listener thread adds while callers read and clear.
 				mcolDataInBuffer = System.Collections.ArrayList.Synchronized(new System.Collections.ArrayList());	//global def
@@ -90,7 +90,7 @@ namespace Dalleno.CE.DeviceIO
 		#region "Public Access Methods"
 		public bool Opened
 		{
-			get{ return(hComm != -1);}
+			get{ return(hComm != CEAPI.INVALID_HANDLE_VALUE);}
 		}
 		/// <summary>
 		/// Returns the live, synchronized list, not a copy; the listener thread may append to it
@@ -112,7 +112,7 @@ namespace Dalleno.CE.DeviceIO
 				// Share mode 0 opens the port exclusively, so a second Open of the same port fails
 				// here.
 				hComm = CEAPI.CreateFile("COM" + PortNum.ToString() + ":", CEAPI.GENERIC_READ | CEAPI.GENERIC_WRITE, 0, 0, CEAPI.OPEN_EXISTING, 0, 0);
-				if (-1 == hComm)
+				if (CEAPI.INVALID_HANDLE_VALUE == hComm)
 				{
 					throw(new ApplicationException("COM" + PortNum.ToString() + " can not be opened."));
 				}
@@ -188,7 +188,7 @@ namespace Dalleno.CE.DeviceIO
 		/// </summary>
 		public bool UpdateBaud(int pintBaud)
 		{
-			if(hComm != -1)
+			if(hComm != CEAPI.INVALID_HANDLE_VALUE)
 			{
 				this.BaudRate = pintBaud;
 				return (this.SetPortSettings((uint)this.BaudRate, this.FlowControl, this.Parity, this.ByteSize, this.StopBits));
@@ -207,7 +207,7 @@ namespace Dalleno.CE.DeviceIO
 					// The listener thread exits its loop once hComm becomes -1 in the finally
 					// block.
 					mblnCanRead = false;	//block any pending writes
-					if(hComm != -1)
+					if(hComm != CEAPI.INVALID_HANDLE_VALUE)
 					{
 						if(ListeningThread != null)
 						{
@@ -219,14 +219,14 @@ namespace Dalleno.CE.DeviceIO
 				}
 				finally
 				{
-					hComm = -1;
+					hComm = CEAPI.INVALID_HANDLE_VALUE;
 					this.ClearBuffer();
 				}
 			}
 			catch(Exception e)
 			{
 				Utility.LogError("clsComport.Close", e.Message);
-				hComm = -1;
+				hComm = CEAPI.INVALID_HANDLE_VALUE;
 			}
 		}        
 		//returns the position that characterset begins
@@ -585,14 +585,14 @@ namespace Dalleno.CE.DeviceIO
 		{
 			int Event = 0;
 			CEAPI.OVERLAPPED ovl = new CEAPI.OVERLAPPED();
-			while(hComm != -1)
+			while(hComm != CEAPI.INVALID_HANDLE_VALUE)
 			{
 				// The mask is reset on every pass; only a pure EV_RXCHAR result triggers a read,
 				// so combined events are ignored.
 				CEAPI.SetCommMask(hComm, CEAPI.EV_RXCHAR + CEAPI.EV_CTS + CEAPI.EV_DSR + CEAPI.EV_RLSD + CEAPI.EV_BREAK + CEAPI.EV_RING);
 				Event = 0;
 				CEAPI.WaitCommEvent(hComm, ref Event, ref ovl);
-				if((CEAPI.EV_RXCHAR == Event)&&(hComm != -1))
+				if((CEAPI.EV_RXCHAR == Event)&&(hComm != CEAPI.INVALID_HANDLE_VALUE))
 				{
 					if(EActivity != null)
 					{
@@ -600,7 +600,7 @@ namespace Dalleno.CE.DeviceIO
 					}
 					// Busy-waits with no sleep while a write or read holds the flag, using CPU
 					// until it is released.
-					while((mblnCanRead == false)&&(hComm != -1))
+					while((mblnCanRead == false)&&(hComm != CEAPI.INVALID_HANDLE_VALUE))
 					{
 						//wait till we can actually read (so it doesnt conflict with trying to write)
 					}
@@ -616,9 +616,9 @@ namespace Dalleno.CE.DeviceIO
 		{
 			try
 			{
-				if(hComm != -1)
+				if(hComm != CEAPI.INVALID_HANDLE_VALUE)
 				{
-					while((mblnCanRead == false)&&(hComm != -1))
+					while((mblnCanRead == false)&&(hComm != CEAPI.INVALID_HANDLE_VALUE))
 					{
 						//wait till we can actually read (so it doesnt conflict with trying to write)
 					}
@@ -650,9 +650,9 @@ namespace Dalleno.CE.DeviceIO
 		{
 			try
 			{
-				if(hComm != -1)
+				if(hComm != CEAPI.INVALID_HANDLE_VALUE)
 				{
-					while((mblnCanRead == false)&&(hComm != -1))
+					while((mblnCanRead == false)&&(hComm != CEAPI.INVALID_HANDLE_VALUE))
 					{
 						//wait till we can actually read (so it doesnt conflict with trying to write)
 					}
@@ -685,7 +685,7 @@ namespace Dalleno.CE.DeviceIO
 		{
 			try
 			{
-				if((hComm != -1)&&(mblnCanRead)&& (mcolDataInBuffer != null))
+				if((hComm != CEAPI.INVALID_HANDLE_VALUE)&&(mblnCanRead)&& (mcolDataInBuffer != null))
 				{
 					this.mblnCanRead = false;
 					int iBytesRead = 0;
@@ -711,7 +711,7 @@ namespace Dalleno.CE.DeviceIO
 					{
 						Utility.LogTrace("<<", marrBufBytes, iBytesRead);
 					}
-					while((iBytesRead >= marrBufBytes.Length)&&(hComm != -1))
+					while((iBytesRead >= marrBufBytes.Length)&&(hComm != CEAPI.INVALID_HANDLE_VALUE))
 					{
 						iBytesRead = 0;
 						CEAPI.ReadFile(hComm, marrBufBytes, marrBufBytes.Length, ref iBytesRead, 0);
@@ -741,7 +741,7 @@ namespace Dalleno.CE.DeviceIO
 				}
 				else
 				{
-					if(hComm == -1)
+					if(hComm == CEAPI.INVALID_HANDLE_VALUE)
 					{
 						Utility.LogEvent("ComPort: COM" + PortNum.ToString() + " has an invalid handle.");
 					}
