@@ -330,7 +330,7 @@ namespace Dalleno.CE.Control
 			while(this.hComm != CEAPI.INVALID_HANDLE_VALUE)
 			{
 				// This mask differs from the passthrough mask, so EV_TXEMPTY can be reported here.
-				CEAPI.SetCommMask(this.hComm, 0x17D);
+				CEAPI.SetCommMask(this.hComm, CEAPI.EV_RXCHAR + CEAPI.EV_TXEMPTY + CEAPI.EV_CTS + CEAPI.EV_DSR + CEAPI.EV_RLSD + CEAPI.EV_BREAK + CEAPI.EV_RING);
 				dwEvtMask = 0;
 			
 				CEAPI.WaitCommEvent(this.hComm, ref dwEvtMask, ref ov );

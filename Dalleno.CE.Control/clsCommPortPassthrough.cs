@@ -248,7 +248,7 @@ namespace Dalleno.CE.Control
 			{
 				// The mask is set again on every pass. Only EV_RXCHAR is acted on, and other
 				// events just repeat the loop.
-				CEAPI.SetCommMask(this.hComm1, 0x179);
+				CEAPI.SetCommMask(this.hComm1, CEAPI.EV_RXCHAR + CEAPI.EV_CTS + CEAPI.EV_DSR + CEAPI.EV_RLSD + CEAPI.EV_BREAK + CEAPI.EV_RING);
 				dwEvtMask = 0;
 			
 				CEAPI.WaitCommEvent(this.hComm1, ref dwEvtMask, ref ov );
@@ -271,7 +271,7 @@ namespace Dalleno.CE.Control
 
 			while(this.hComm2 != CEAPI.INVALID_HANDLE_VALUE)
 			{
-				CEAPI.SetCommMask(this.hComm2, 0x179);
+				CEAPI.SetCommMask(this.hComm2, CEAPI.EV_RXCHAR + CEAPI.EV_CTS + CEAPI.EV_DSR + CEAPI.EV_RLSD + CEAPI.EV_BREAK + CEAPI.EV_RING);
 				dwEvtMask = 0;
             
 				CEAPI.WaitCommEvent(this.hComm2, ref dwEvtMask, ref ov );

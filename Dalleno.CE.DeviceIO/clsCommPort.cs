@@ -57,7 +57,7 @@ namespace Dalleno.CE.DeviceIO
 				// StopBits 0 selects one stop bit and Parity 0 no parity, giving 9600 8N1 by
 				// default.
 				StopBits = 0;
-				FlowControl = 0;
+				FlowControl = (byte)enuFlowControl.None;
 			}
 			catch(Exception e)
 			{
@@ -169,11 +169,11 @@ namespace Dalleno.CE.DeviceIO
 				dcbLocal.fDtrControl = 1;
 				dcbLocal.fTXContinueOnXoff = 1;
 				// Abort-on-error stays off: nothing here calls ClearCommError.
-				dcbLocal.fOutxCtsFlow = (uint)(flowControl==2?1:0);
-				dcbLocal.fInX = dcbLocal.fOutX = (uint)(flowControl==1?1:0);
+				dcbLocal.fOutxCtsFlow = (uint)(flowControl==(byte)enuFlowControl.Hardware?1:0);
+				dcbLocal.fInX = dcbLocal.fOutX = (uint)(flowControl==(byte)enuFlowControl.XOnXOff?1:0);
 				// RTS control 2 is handshake mode when CTS flow is on; otherwise 1 keeps RTS
 				// asserted.
-				dcbLocal.fRtsControl = (uint)(flowControl==2?2:1);
+				dcbLocal.fRtsControl = (uint)(flowControl==(byte)enuFlowControl.Hardware?2:1);
 				// XON is sent when the receive queue drops to 2048 bytes and XOFF when free space
 				// falls to 512; chars 17 and 19 are the standard XON and XOFF codes.
 				dcbLocal.XonLim = 2048;
