@@ -175,8 +175,8 @@ namespace Dalleno.CE.Control
 			dcb.fRtsControl =  (uint)(flowControl == (byte)enuFlowControl.Hardware ? 0x2 : 0x1);
 			dcb.XonLim = 2048;
 			dcb.XoffLim = 512;
-			dcb.XonChar = (sbyte)17;
-			dcb.XoffChar = (sbyte)19;
+			dcb.XonChar = 17;
+			dcb.XoffChar = 19;
 			return(CEAPI.SetCommState(hComm, ref dcb));
 		}
 

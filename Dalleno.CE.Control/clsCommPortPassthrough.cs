@@ -173,8 +173,8 @@ namespace Dalleno.CE.Control
 			// free space drops to 512. 17 and 19 are the standard DC1 and DC3 characters.
 			dcb1.XonLim = 2048;
 			dcb1.XoffLim = 512;
-			dcb1.XonChar = (sbyte)17;
-			dcb1.XoffChar = (sbyte)19;
+			dcb1.XonChar = 17;
+			dcb1.XoffChar = 19;
 			
 			//Configure the second port the same way.
 			CEAPI.DCB dcb2 = new CEAPI.DCB();
@@ -190,15 +190,12 @@ namespace Dalleno.CE.Control
 			dcb2.fRtsControl =  (uint)(flowControl == (byte)enuFlowControl.Hardware ? 0x2 : 0x1);
 			dcb2.XonLim = 2048;
 			dcb2.XoffLim = 512;
-			dcb2.XonChar = (sbyte)17;
-			dcb2.XoffChar = (sbyte)19;
+			dcb2.XonChar = 17;
+			dcb2.XoffChar = 19;
 
-			bool blnResult;
-
-			blnResult = CEAPI.SetCommState(hComm1, ref dcb1);
 			// Port 2 is configured only if port 1 succeeds. On failure, GetLastError in Open
 			// reports whichever call failed.
-			return (blnResult && CEAPI.SetCommState(hComm2, ref dcb2));
+			return (CEAPI.SetCommState(hComm1, ref dcb1) && CEAPI.SetCommState(hComm2, ref dcb2));
 		}
 
 		public void Close()

@@ -131,7 +131,7 @@ namespace Dalleno.CE.DeviceIO
 				if(SetPortSettings((uint)this.BaudRate, this.FlowControl, this.Parity, this.ByteSize, this.StopBits) == false)
 				{
 					Close();
-					throw(new ApplicationException((string)(Utility.GetGlobalString("Comm Port Can Not Be Configured: ") + (CEAPI.GetLastError()).ToString())));
+					throw(new ApplicationException(Utility.GetGlobalString("Comm Port Can Not Be Configured: ") + CEAPI.GetLastError().ToString()));
 				}
 				// The buffer is cleared before the thread starts so stale bytes are not reported
 				// as new data.

@@ -209,7 +209,7 @@ namespace Dalleno.CE.DeviceIO
             if (pintDataBytes > 0)
             {
                //allow half a millisecond per byte plus a fixed overhead
-               intLongestTime = (uint)(((double)(parrBytesToSend.Length + pintDataBytes))*((double)0.5)) + 3000;
+               intLongestTime = (uint)((parrBytesToSend.Length + pintDataBytes)*0.5) + 3000;
             }
             else
             {
@@ -412,7 +412,7 @@ namespace Dalleno.CE.DeviceIO
 				if (pintDataBytes > 0)
 				{
 					//allow half a millisecond per byte sent plus a fixed overhead
-					intLongestTime = (uint)(((double)(parrBytesToSend.Length))*((double)0.5)) + 5000;
+					intLongestTime = (uint)(parrBytesToSend.Length*0.5) + 5000;
 				}
 				else
 				{
@@ -427,7 +427,7 @@ namespace Dalleno.CE.DeviceIO
 
 				if (mblnDebug)
 				{
-					Utility.LogEvent("CMD - " + Dalleno.CE.DeviceIO.Utility.ByteArrayToString(parrBytesToSend,0));
+					Utility.LogEvent("CMD - " + Utility.ByteArrayToString(parrBytesToSend,0));
 				}
 
 				//set flags for second write data stage
