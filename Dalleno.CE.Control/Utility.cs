@@ -249,24 +249,19 @@ namespace Dalleno.CE.Control
 
 		public static string xmlBuildElement(string pstrName, string pstrValue)
 		{
-			string lstrResult = "";
 			// The name is upper-cased, but the value is inserted as-is without escaping. Every
 			// element ends with a trailing space, so concatenated elements stay separated.
-			lstrResult = "<" + pstrName.ToUpper() + ">" + pstrValue + "</" + pstrName.ToUpper() + "> ";
-			return lstrResult;
+			return "<" + pstrName.ToUpper() + ">" + pstrValue + "</" + pstrName.ToUpper() + "> ";
 		}
 
 		public static string xmlBuildElement(string pstrName, string pstrValue, string pstrAttributes)
 		{
-			string lstrResult = "";
 			// Only an exact empty string omits the attribute text. A null value is added as "<
 			// NAME >" with a blank.
 			if (pstrAttributes != "")
-				lstrResult = "<" + pstrName.ToUpper() + " " + pstrAttributes + ">" + pstrValue + "</" + pstrName.ToUpper() + "> ";
+				return "<" + pstrName.ToUpper() + " " + pstrAttributes + ">" + pstrValue + "</" + pstrName.ToUpper() + "> ";
 			else
-				lstrResult = "<" + pstrName.ToUpper() + ">" + pstrValue + "</" + pstrName.ToUpper() + "> ";
-
-			return lstrResult;
+				return "<" + pstrName.ToUpper() + ">" + pstrValue + "</" + pstrName.ToUpper() + "> ";
 		}
 
 		public static string xmlReadDataElement(string pstrXML, string pstrMain, string pstrElement)
