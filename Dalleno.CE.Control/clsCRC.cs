@@ -23,12 +23,12 @@ namespace Dalleno.CE.Control
             for (ushort q = 0; q <= 255; q++)
             {
                 ushort crc = 0;
-                ushort two;
-                two = (ushort)(q << 8);
+                ushort data;
+                data = (ushort)(q << 8);
 
                 for (int i = 0; i < 8; i++)
                 {
-                    if (((crc ^ two) & 0x8000) == 0x8000)
+                    if (((crc ^ data) & 0x8000) == 0x8000)
                     {
                         crc = (ushort)((crc << 1 ^ 0x1021) & 0xffff);
                     }
@@ -36,7 +36,7 @@ namespace Dalleno.CE.Control
                     {
                         crc = (ushort)(crc << 1 & 0xffff);
                     }
-                    two = (ushort)(two << 1 & 0xffff);
+                    data = (ushort)(data << 1 & 0xffff);
                 }
                 table[q] = crc;
             }
